@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace EvleNex
+{
+    public partial class App : Application { }
+}
